@@ -264,7 +264,9 @@ namespace DriverHost
         bool IErrorHandler.HandleError(Exception error)
         {
             // FatalError lets Program stop and abort the host. Returning false keeps WCF's default
-            // handling of the error.
+            // handling of the error. Mono hands in the operation's exception wrapped in a
+            // TargetInvocationException.
+            error = (error as System.Reflection.TargetInvocationException)?.InnerException ?? error;
             if (error is FatalDriverException)
                 FatalError?.Invoke(error);
             return false;

@@ -47,6 +47,10 @@ namespace DriverHost
                     using (var service = new DriverHostService(log, context))
                     {
                         var serviceHost = new ServiceHost(service);
+                        // Mono does not add the singleton's own service behaviour, which
+                        // registers the error handler.
+                        if (!serviceHost.Description.Behaviors.Contains(typeof(DriverHostService)))
+                            serviceHost.Description.Behaviors.Add(service);
                         var endpoint = Configuration.Service.CreateEndpoint(context.HostId, service);
                         endpoint.Behaviors.Add(uiCultureAwareServiceOperation);
                         endpoint.Behaviors.Add(XmlInsecureStringValidator.Default);
