@@ -12,7 +12,7 @@ using Xunit;
 namespace DriverHost.Tests
 {
     /// <summary>
-    /// DriverHost run by the stand-in controlling process. Keeps the
+    /// DriverHost run by the stand-in controlling process, with the test plug-in reset. Keeps the
     /// callback lines and Main's end that the controlling process prints.
     /// </summary>
     internal sealed class Session : IDisposable
@@ -22,6 +22,8 @@ namespace DriverHost.Tests
 
         public Session(params string[] args)
         {
+            TestPlugin.Execute = (context, request) => OperationResponse.Completed;
+            TestPlugin.Calls = new ConcurrentQueue<string>();
             var hostArgs = new[] { "hostId=" + Interlocked.Increment(ref _lastHostId), "apiVersion=1.0", "logMutex=DriverHost.Tests" };
             Controller = new Controller(hostArgs.Concat(args).ToArray(), line =>
             {
@@ -30,7 +32,24 @@ namespace DriverHost.Tests
             });
         }
 
+        public static string PluginPath => typeof(TestPlugin).Assembly.Location;
+
         public Controller Controller { get; }
+
+        /// <summary>
+        /// Sends the request and returns the lines that it brings up to its completion, or up to
+        /// Main's end; the last is null when neither comes.
+        /// </summary>
+        public string[] Run(OperationRequest request)
+        {
+            var completion = "completed #" + Controller.Send(request) + " ";
+            var lines = new List<string>();
+            string line;
+            do
+                lines.Add(line = Next());
+            while (line != null && !line.StartsWith(completion) && !line.StartsWith("main "));
+            return lines.ToArray();
+        }
 
         /// <summary>
         /// The next line, or null after 30 seconds.

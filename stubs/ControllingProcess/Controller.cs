@@ -45,8 +45,9 @@ namespace ControllingProcess
                 }
             });
             _main.Start();
-            while (!_readyEvent.WaitOne(100))
-                if (!_main.IsAlive)
+            // Connects once the host is ready, and gives up when Main ends first or after 30 seconds.
+            for (var tries = 0; !_readyEvent.WaitOne(100); tries++)
+                if (!_main.IsAlive || tries == 300)
                     return;
             var endpoint = CreateEndpoint(hostId, null);
             _factory = new DuplexChannelFactory<IServiceContract>(new InstanceContext(this), endpoint);
