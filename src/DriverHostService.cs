@@ -45,8 +45,8 @@ namespace DriverHost
             if (Interlocked.CompareExchange(ref _disposed, 1, 0) != 0)
                 return;
 
-            if (_driver != null) { _driver.Dispose(); _driver = null; }
-            if (_monitor != null) { _monitor.Dispose(); _monitor = null; }
+            if (_driver is DriverInstance driver) { driver.Dispose(); _driver = null; }
+            if (_monitor is MonitorInstance monitor) { monitor.Dispose(); _monitor = null; }
         }
 
         public event Action<Exception> FatalError;
@@ -150,23 +150,23 @@ namespace DriverHost
                     var unloadRequest = (UnloadRequest) request;
                     // With nothing loaded, response stays null and the check below makes the call
                     // fatal.
-                    if (_driver != null)
+                    if (_driver is DriverInstance driver)
                     {
-                        response = _driver.Unload(unloadRequest);
-                        _driver.Dispose();
+                        response = driver.Unload(unloadRequest);
+                        driver.Dispose();
                         _driver = null;
                     }
-                    else if (_monitor != null)
+                    else if (_monitor is MonitorInstance monitor)
                     {
-                        response = _monitor.Unload(unloadRequest);
-                        _monitor.Dispose();
+                        response = monitor.Unload(unloadRequest);
+                        monitor.Dispose();
                         _monitor = null;
                     }
                 }
-                else if (_driver != null)
-                    response = _driver.Wrapper.ExecuteOperation(request);
-                else if (_monitor != null)
-                    response = _monitor.Wrapper.ExecuteOperation(request);
+                else if (_driver is DriverInstance driver)
+                    response = driver.Wrapper.ExecuteOperation(request);
+                else if (_monitor is MonitorInstance monitor)
+                    response = monitor.Wrapper.ExecuteOperation(request);
                 else
                     throw new FatalDriverException("Cannot execute operation when neither driver nor monitor are loaded.");
 
@@ -245,20 +245,20 @@ namespace DriverHost
         }
         void IServiceContract.PauseOperationAsync(int operationId)
         {
-            GetDriverWrapperAsync().PauseOperationAsync(operationId);
+            GetDriverWrapperAsync()?.PauseOperationAsync(operationId);
         }
         void IServiceContract.ResumeOperationAsync(int operationId)
         {
-            GetDriverWrapperAsync().ResumeOperationAsync(operationId);
+            GetDriverWrapperAsync()?.ResumeOperationAsync(operationId);
         }
         void IServiceContract.NotifyDelegatedOperationProgressChanged(int operationId, string report)
         {
-            GetDriverWrapperAsync().NotifyDelegatedOperationProgressChanged(operationId, report);
+            GetDriverWrapperAsync()?.NotifyDelegatedOperationProgressChanged(operationId, report);
         }
 
         Print3d.ProcessorInformation[] IServiceContract.GetProcessors()
         {
-            return GetDriverWrapperAsync().Processors;
+            return GetDriverWrapperAsync()?.Processors;
         }
 
         bool IErrorHandler.HandleError(Exception error)

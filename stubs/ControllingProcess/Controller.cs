@@ -91,7 +91,7 @@ namespace ControllingProcess
                     case "pause": Service.PauseOperationAsync(int.Parse(argument)); break;
                     case "resume": Service.ResumeOperationAsync(int.Parse(argument)); break;
                     case "progress": Service.NotifyDelegatedOperationProgressChanged(int.Parse(argument), words[2]); break;
-                    case "processors": _print("processors: " + string.Join(", ", Service.GetProcessors().Select(p => p.Id + " " + p.Name))); break;
+                    case "processors": _print("processors: " + string.Join(", ", (Service.GetProcessors() ?? new ProcessorInformation[0]).Select(p => p.Id + " " + p.Name))); break;
                     case "unload": Send(new UnloadRequest()); break;
                     case "stop": Stop(); return false;
                     case null: break;
