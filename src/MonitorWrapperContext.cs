@@ -56,8 +56,18 @@ namespace DriverHost
                 _state.Order++;
                 _state.XmlReport = xmlReport;
 
-                // The same DeviceStateDto instance is updated and sent every time.
-                _host.PerformCallback(callbackChannel => callbackChannel.NotifyDeviceStateChanged(_state));
+                // The same DeviceStateDto instance is updated and sent every time. A report that
+                // fails to reach the controlling process is forgotten, so a retry sends it again
+                // with the next Order.
+                try
+                {
+                    _host.PerformCallback(callbackChannel => callbackChannel.NotifyDeviceStateChanged(_state));
+                }
+                catch
+                {
+                    _state.XmlReport = null;
+                    throw;
+                }
             }
             finally
             {
