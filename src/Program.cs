@@ -125,35 +125,44 @@ namespace DriverHost
 
             var log = new Log(context.LogMutexName, null); // Share it to avoid concurrent log usage in case of multiple concurrent drivers within our service.
 
-            // Select those log destinations that can be established successfully.
-
-            // Attempt attaching a console first in case we need to override the flag when the console attach attempt fails.
-            if (destinations.HasFlag(LogDestinations.Console) && !NativeMethods.AttachConsole(uint.MaxValue))
+            try
             {
-                // Must be read right after the failed call, before another call can overwrite the
-                // last error.
-                var errorCode = Marshal.GetLastWin32Error();
-                // Access is denied if process has already attached to a console.
-                if (errorCode != 5)
+                // Select those log destinations that can be established successfully.
+
+                // Attempt attaching a console first in case we need to override the flag when the console attach attempt fails.
+                if (destinations.HasFlag(LogDestinations.Console) && !NativeMethods.AttachConsole(uint.MaxValue))
                 {
-                    // The handle is invalid when the environment does not have outbound console callbacks enabled (e.g. session zero process tree).
-                    if (errorCode == 6 || errorCode == 31)
-                        destinations &= ~LogDestinations.Console;
-                    else
-                        MarshalEx.ThrowExceptionForWin32Error(errorCode);
+                    // Must be read right after the failed call, before another call can overwrite the
+                    // last error.
+                    var errorCode = Marshal.GetLastWin32Error();
+                    // Access is denied if process has already attached to a console.
+                    if (errorCode != 5)
+                    {
+                        // The handle is invalid when the environment does not have outbound console callbacks enabled (e.g. session zero process tree).
+                        if (errorCode == 6 || errorCode == 31)
+                            destinations &= ~LogDestinations.Console;
+                        else
+                            MarshalEx.ThrowExceptionForWin32Error(errorCode);
+                    }
                 }
-            }
 
-            if (destinations.HasFlag(LogDestinations.TextFile))
+                if (destinations.HasFlag(LogDestinations.TextFile))
+                {
+                    log.FlushToDisk = context.LogFlushToDisk;
+                    log.OpenFile(context.LogPath);
+                }
+
+                // OR-ed in, so destinations the log already had are kept.
+                log.Destinations |= destinations;
+
+                return log;
+            }
+            catch
             {
-                log.FlushToDisk = context.LogFlushToDisk;
-                log.OpenFile(context.LogPath);
+                // The caller's using is not reached yet, so the log is disposed here.
+                log.Dispose();
+                throw;
             }
-
-            // OR-ed in, so destinations the log already had are kept.
-            log.Destinations |= destinations;
-
-            return log;
         }
     }
 }
