@@ -55,19 +55,19 @@ namespace DriverHost
         /// Waits up to 20 seconds for a load running on another call to publish its wrapper.
         /// Returns null when a monitor is hosted, because only a driver supplies this wrapper.
         /// </summary>
-        private IDriverWrapper GetDriverWrapperAsync()
+        private IDriverWrapper GetDriverWrapper()
         {
             // If the driver was just loaded asynchronously we need some time to let it complete.
-            var driver = _driver?.Wrapper;
-            if (driver == null && _monitor == null)
+            var wrapper = _driver?.Wrapper;
+            if (wrapper == null && _monitor == null)
             {
                 const int timeout = 20;
                 // The wrapper is assigned before the plug-in's load operation runs, so this wait
                 // can end before the load finishes.
-                if (!SpinWait.SpinUntil(() => (driver = _driver?.Wrapper) != null || _monitor != null, TimeSpan.FromSeconds(timeout)))
+                if (!SpinWait.SpinUntil(() => (wrapper = _driver?.Wrapper) != null || _monitor != null, TimeSpan.FromSeconds(timeout)))
                     throw new FatalDriverException(string.Format("The driver wrapper cannot be obtained within {0}.", TimeSpan.FromSeconds(timeout)));
             }
-            return driver;
+            return wrapper;
         }
 
         /// <summary>
@@ -241,24 +241,24 @@ namespace DriverHost
         void IServiceContract.AbortOperationAsync(int operationId)
         {
             // With only a monitor hosted, the abort is dropped.
-            GetDriverWrapperAsync()?.AbortOperationAsync(operationId);
+            GetDriverWrapper()?.AbortOperationAsync(operationId);
         }
         void IServiceContract.PauseOperationAsync(int operationId)
         {
-            GetDriverWrapperAsync()?.PauseOperationAsync(operationId);
+            GetDriverWrapper()?.PauseOperationAsync(operationId);
         }
         void IServiceContract.ResumeOperationAsync(int operationId)
         {
-            GetDriverWrapperAsync()?.ResumeOperationAsync(operationId);
+            GetDriverWrapper()?.ResumeOperationAsync(operationId);
         }
         void IServiceContract.NotifyDelegatedOperationProgressChanged(int operationId, string report)
         {
-            GetDriverWrapperAsync()?.NotifyDelegatedOperationProgressChanged(operationId, report);
+            GetDriverWrapper()?.NotifyDelegatedOperationProgressChanged(operationId, report);
         }
 
         Print3d.ProcessorInformation[] IServiceContract.GetProcessors()
         {
-            return GetDriverWrapperAsync()?.Processors;
+            return GetDriverWrapper()?.Processors;
         }
 
         bool IErrorHandler.HandleError(Exception error)

@@ -38,7 +38,7 @@ namespace DriverHost
         {
             // No need to dispose the wrapper here; it will be done when the host is disposed.
             Wrapper = DriverWrapperContracts.Configuration.LoadDriverWrapper(_context, request.DriverPath);
-            // The wrapper is published before the load operation runs. GetDriverWrapperAsync can
+            // The wrapper is published before the load operation runs. GetDriverWrapper can
             // therefore see it mid-load, and a failed load is still disposed later.
             _context.Log.Trace("Loading driver \"{0}\"...", request.DriverPath);
             var status = Wrapper.ExecuteOperation(request);
