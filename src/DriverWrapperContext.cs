@@ -1,5 +1,4 @@
 using System;
-using System.Security.AccessControl;
 using DriverWrapperContracts;
 using Print3d;
 
